@@ -281,12 +281,12 @@ namespace ET.ShapeFile
 		private object currentObj = null;
 		public ShapeFileReader(string filename)
 		{
-			string baseFilename = Path.GetDirectoryName(filename) + "\\" + Path.GetFileNameWithoutExtension(filename);
-			this.fileNameSHP = baseFilename + ".SHP";
+			string baseFilename = Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename));
+			this.fileNameSHP = File.Exists(baseFilename + ".shp") ? baseFilename + ".shp" : baseFilename + ".SHP";
 			this.fileNameSHX = baseFilename + ".SHX";
 			this.fileNameDBF = baseFilename + ".DBF";
 
-			FileStream fileStream = new FileStream(fileNameSHP, FileMode.Open);
+			FileStream fileStream = new FileStream(fileNameSHP, FileMode.Open, FileAccess.Read);
 			fileReader = new BinaryReader(fileStream);
 			ReadMainHeader();
 		}
