@@ -313,10 +313,6 @@ namespace ET.ShapeFile
 			mainFileHeader.MaxZ = fileReader.ReadDouble();
 			mainFileHeader.MinM = fileReader.ReadDouble();
 			mainFileHeader.MaxM = fileReader.ReadDouble();
-			mainFileHeader.MinZ = Double.MaxValue;
-			mainFileHeader.MaxZ = Double.MinValue;
-			mainFileHeader.MinM = Double.MaxValue;
-			mainFileHeader.MaxM = Double.MinValue;
 		}
 
 		private RecordHeader ReadRecordHeader()

@@ -63,6 +63,7 @@ namespace ET.ShapeFile.Tests
 			Assert.Equal(1000, header.Version);
 			Assert.Equal(ShapeTypes.Point, header.ShapeType);
 			Assert.Equal(new Box(1, 2, 3, 4), header.BoundingBox);
+			Assert.Equal(new double[] { 5, 6, 7, 8 }, new double[] { header.MinZ, header.MaxZ, header.MinM, header.MaxM });
 			reader.Close();
 
 			reader = new ShapeFileReader(Write("UPPER.SHP", 8));
