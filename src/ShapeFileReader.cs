@@ -332,7 +332,7 @@ namespace ET.ShapeFile
 			return count;
 		}
 
-		private Object ReadNullShape() { fileReader.ReadInt32();	return null; }
+		private Object ReadNullShape() { return null; }
 		private Point ReadPoint() { return new Point(fileReader.ReadDouble(), fileReader.ReadDouble()); }
 		private MultiPoint ReadMultiPoint()
 		{

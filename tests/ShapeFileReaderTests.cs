@@ -164,6 +164,18 @@ namespace ET.ShapeFile.Tests
 		}
 
 		[Fact]
+		public void ReadsEveryNullRecord()
+		{
+			ShapeFileReader reader = Open(0, R(0), R(0), R(0));
+			for(int i=0; i<3; i++) {
+				Assert.True(reader.MoveNext());
+				Assert.Equal(i, reader.CurrentIndex);
+				Assert.Null(reader.Current);
+			}
+			Assert.False(reader.MoveNext());
+		}
+
+		[Fact]
 		public void ResetStartsAgainAndCloseClosesTheFile()
 		{
 			ShapeFileReader reader = Open(1, R(1, 10.0, 20.0), R(1, 30.0, 40.0));
