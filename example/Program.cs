@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using ET.ShapeFile;
 
 namespace ET.ShapeFile.Example
 {
@@ -25,7 +24,7 @@ namespace ET.ShapeFile.Example
 			reader.Close();
 		}
 
-		// Point and PointZ have no NumPoints, Point to MultiPointZ no NumParts
+		// Point and PointZ have no NumPoints; they, MultiPoint and MultiPointZ have no NumParts
 		static object Count(object shape, string name, int none)
 		{
 			PropertyInfo property = shape.GetType().GetProperty(name);

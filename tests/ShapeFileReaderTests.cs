@@ -118,14 +118,14 @@ namespace ET.ShapeFile.Tests
 			ShapeFileReader reader = Open(11, R(11, 1.0, 2.0, 3.0, 4.0));
 			Assert.True(reader.MoveNext());
 			PointZ point = (PointZ)reader.Current;
-			Assert.Equal(new double[] { 1, 2, 3, 4 }, new double[] { point.X, point.Y, point.Z, point.M });
+			Assert.Equal(new double[] { 1, 2, 3, 4 }, XYZM(point));
 
 			reader = Open(18, R(18, 1.0, 2.0, 3.0, 4.0, 2, 1.0, 2.0, 3.0, 4.0, 5.0, 6.0, 5.0, 6.0, 7.0, 8.0, 7.0, 8.0));
 			Assert.True(reader.MoveNext());
 			MultiPointZ multiPoint = (MultiPointZ)reader.Current;
 			Assert.Equal(new Box(1, 2, 3, 4), multiPoint.BoundingBox);
 			Assert.Equal(new double[] { 5, 6, 7, 8 }, new double[] { multiPoint.MinZ, multiPoint.MaxZ, multiPoint.MinM, multiPoint.MaxM });
-			Assert.Equal(new double[] { 3, 4, 6, 8 }, new double[] { multiPoint[1].X, multiPoint[1].Y, multiPoint[1].Z, multiPoint[1].M });
+			Assert.Equal(new double[] { 3, 4, 6, 8 }, XYZM(multiPoint[1]));
 
 			reader = Open(13, R(13, 0.0, 0.0, 3.0, 4.0, 2, 3, 0, 2, 0.0, 0.0, 1.0, 2.0, 3.0, 4.0,
 				5.0, 7.0, 5.0, 6.0, 7.0, 8.0, 9.0, 8.0, 9.0, 8.5));
