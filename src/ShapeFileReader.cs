@@ -279,6 +279,7 @@ namespace ET.ShapeFile
 		private BinaryReader fileReader;
 		private int current = -1;
 		private object currentObj = null;
+		private long recordEnd;			// Where the current record's content ends
 		public ShapeFileReader(string filename)
 		{
 			string baseFilename = Path.Combine(Path.GetDirectoryName(filename), Path.GetFileNameWithoutExtension(filename));
@@ -393,6 +394,7 @@ namespace ET.ShapeFile
 			points.MinZ = fileReader.ReadDouble();
 			points.MaxZ = fileReader.ReadDouble();
 			for(int i=0; i<numPoints; i++) points[i].Z = fileReader.ReadDouble();
+			if (fileReader.BaseStream.Position >= recordEnd) return points;
 			points.MinM = fileReader.ReadDouble();
 			points.MaxM = fileReader.ReadDouble();
 			for(int i=0; i<numPoints; i++) points[i].M = fileReader.ReadDouble();
@@ -420,6 +422,7 @@ namespace ET.ShapeFile
 			poly.MinZ = fileReader.ReadDouble();
 			poly.MaxZ = fileReader.ReadDouble();
 			for(int i=0; i<numPoints; i++) poly[i].Z = fileReader.ReadDouble();
+			if (fileReader.BaseStream.Position >= recordEnd) return poly;
 			poly.MinM = fileReader.ReadDouble();
 			poly.MaxM = fileReader.ReadDouble();
 			for(int i=0; i<numPoints; i++) poly[i].M = fileReader.ReadDouble();
@@ -446,6 +449,7 @@ namespace ET.ShapeFile
 			poly.MinZ = fileReader.ReadDouble();
 			poly.MaxZ = fileReader.ReadDouble();
 			for(int i=0; i<numPoints; i++) poly[i].Z = fileReader.ReadDouble();
+			if (fileReader.BaseStream.Position >= recordEnd) return poly;
 			poly.MinM = fileReader.ReadDouble();
 			poly.MaxM = fileReader.ReadDouble();
 			for(int i=0; i<numPoints; i++) poly[i].M = fileReader.ReadDouble();
@@ -471,6 +475,7 @@ namespace ET.ShapeFile
 			mpatch.ZRange1 = fileReader.ReadDouble();
 			mpatch.ZRange2 = fileReader.ReadDouble();
 			for(int i=0; i<numPoints; i++) mpatch[i].Z = fileReader.ReadDouble();
+			if (fileReader.BaseStream.Position >= recordEnd) return mpatch;
 			mpatch.MRange1 = fileReader.ReadDouble();
 			mpatch.MRange2 = fileReader.ReadDouble();
 			for(int i=0; i<numPoints; i++) mpatch[i].M = fileReader.ReadDouble();
@@ -481,16 +486,17 @@ namespace ET.ShapeFile
 		private Object ReadNextShape()
 		{
 			RecordHeader header = ReadRecordHeader();
+			recordEnd = fileReader.BaseStream.Position + header.RecordLength * 2;
 
 			// Get the internal shape type
 			int shapeType = fileReader.ReadInt32();
 
 			// Verify the shapefile consists of a single type of shape
-			if (shapeType != mainFileHeader.InternalShapeType)
+			if (shapeType != mainFileHeader.InternalShapeType && shapeType != (int)ShapeTypes.NullShape)
 				throw new ShapeFileException("File contains multiple shape types!");
 
 			// Read the shape
-			switch(mainFileHeader.ShapeType)
+			switch((ShapeTypes)shapeType)
 			{
 				case ShapeTypes.NullShape:
 					return ReadNullShape();

@@ -136,6 +136,15 @@ namespace ET.ShapeFile.Tests
 			Assert.Equal(new double[] { 5, 7, 8, 9 }, new double[] { polyline.MinZ, polyline.MaxZ, polyline.MinM, polyline.MaxM });
 			Assert.Equal(new double[] { 3, 4, 7, 8.5 }, XYZM(polyline[2]));
 
+			// Without the optional M fields; the next record is read whole
+			reader = Open(13, R(13, 0.0, 0.0, 1.0, 1.0, 1, 2, 0, 0.0, 0.0, 1.0, 1.0, 5.0, 6.0, 5.0, 6.0),
+				R(13, 0.0, 0.0, 2.0, 2.0, 1, 2, 0, 0.0, 0.0, 2.0, 2.0, 7.0, 8.0, 7.0, 8.0));
+			Assert.True(reader.MoveNext());
+			Assert.Equal(new double[] { 1, 1, 6, 0 }, XYZM(((PolylineZ)reader.Current)[1]));
+			Assert.True(reader.MoveNext());
+			Assert.Equal(new double[] { 2, 2, 8, 0 }, XYZM(((PolylineZ)reader.Current)[1]));
+			Assert.False(reader.MoveNext());
+
 			reader = Open(15, R(15, 0.0, 0.0, 1.0, 1.0, 1, 3, 0, 0.0, 0.0, 1.0, 1.0, 0.0, 0.0,
 				1.0, 2.0, 1.0, 2.0, 1.0, 3.0, 4.0, 3.0, 4.0, 3.0));
 			Assert.True(reader.MoveNext());
@@ -173,6 +182,12 @@ namespace ET.ShapeFile.Tests
 				Assert.Null(reader.Current);
 			}
 			Assert.False(reader.MoveNext());
+
+			reader = Open(5, R(0), R(5, 0.0, 0.0, 1.0, 1.0, 1, 4, 0, 0.0, 0.0, 1.0, 0.0, 1.0, 1.0, 0.0, 0.0));	// Also in a Polygon file
+			Assert.True(reader.MoveNext());
+			Assert.Null(reader.Current);
+			Assert.True(reader.MoveNext());
+			Assert.Equal(4, ((Polygon)reader.Current).NumPoints);
 		}
 
 		[Fact]
